@@ -1,0 +1,10 @@
+namespace Evneno.Email
+{
+	internal enum MimeType
+	{
+		ASPEMAIL_MIME_ATTACHMENT = 1,
+		ASPEMAIL_MIME_EMBEDDING,
+		ASPEMAIL_MIME_ALT,
+		ASPEMAIL_MIME_PKCS7
+	}
+}

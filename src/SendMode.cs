@@ -1,0 +1,12 @@
+namespace Evneno.Email
+{
+	internal enum SendMode
+	{
+		SENDMODE_NORMAL = 0,
+		SENDMODE_COUNT = 1,
+		SENDMODE_HEADERS = 2,
+		SENDMODE_ENCRYPT = 4,
+		SENDMODE_SENDSIGNED = 8,
+		SENDMODE_ADDTOSIGNATURE = 0x10
+	}
+}

@@ -1,0 +1,7 @@
+namespace Evneno.Email
+{
+	internal enum TlsCompressionMethod
+	{
+		Null = 0
+	}
+}

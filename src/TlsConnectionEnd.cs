@@ -1,0 +1,8 @@
+namespace Evneno.Email
+{
+	internal enum TlsConnectionEnd
+	{
+		ceServer,
+		ceClient
+	}
+}

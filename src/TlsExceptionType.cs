@@ -1,0 +1,13 @@
+namespace Evneno.Email
+{
+	internal enum TlsExceptionType
+	{
+		memory,
+		winsock,
+		smtp,
+		tls,
+		cryptoapi,
+		sha1,
+		md5
+	}
+}
