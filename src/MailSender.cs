@@ -1,0 +1,8 @@
+using System;
+
+namespace Evneno.Email
+{
+    public class MailSender
+    {
+    }
+}
