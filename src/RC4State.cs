@@ -6,50 +6,48 @@ namespace Evneno.Email
 
 		private int m_y;
 
-		private int[] m_m = new int[256];
+		private int[] m_arrState = new int[256];
 
 		public void Setup(byte[] key)
 		{
 			m_x = 0;
 			m_y = 0;
-			int num = 0;
-			int[] array = m_m;
-			for (num = 0; num < 256; num++)
+			int i;
+			for (i = 0; i < 256; i++)
 			{
-				array[num] = num;
+				m_arrState[i] = i;
 			}
-			int num4;
-			int num2 = (num4 = 0);
-			for (num = 0; num < 256; num++)
+			int nKeyIndex = 0;
+			int j = 0;
+			for (i = 0; i < 256; i++)
 			{
-				int num3 = array[num];
-				num2 = (num2 + num3 + key[num4]) & 0xFF;
-				array[num] = array[num2];
-				array[num2] = num3;
-				if (++num4 >= key.Length)
+				int t = m_arrState[i];
+				j = (j + t + key[nKeyIndex]) & 0xFF;
+				m_arrState[i] = m_arrState[j];
+				m_arrState[j] = t;
+				if (++nKeyIndex >= key.Length)
 				{
-					num4 = 0;
+					nKeyIndex = 0;
 				}
 			}
 		}
 
 		public void Crypt(byte[] data)
 		{
-			int num = 0;
-			int num2 = m_x;
-			int num3 = m_y;
-			int[] array = m_m;
-			for (num = 0; num < data.Length; num++)
+			int x = m_x;
+			int y = m_y;
+			for (int i = 0; i < data.Length; i++)
 			{
-				num2 = ++num2 & 0xFF;
-				int num4 = array[num2];
-				num3 = (num3 + num4) & 0xFF;
-				int num5 = (array[num2] = array[num3]);
-				array[num3] = num4;
-				data[num] ^= (byte)array[(num4 + num5) & 0xFF];
+				x = (x + 1) & 0xFF;
+				int a = m_arrState[x];
+				y = (y + a) & 0xFF;
+				int b = m_arrState[y];
+				m_arrState[x] = b;
+				m_arrState[y] = a;
+				data[i] ^= (byte)m_arrState[(a + b) & 0xFF];
 			}
-			m_x = num2;
-			m_y = num3;
+			m_x = x;
+			m_y = y;
 		}
 	}
 }
