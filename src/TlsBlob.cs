@@ -90,8 +90,7 @@ namespace Evneno.Email
 
         public void Append(byte b)
         {
-			byte[] tmp = new byte[1] {b};
-	    	Append(tmp);
+			Append(new byte[] { b });
         }
 
         public void Append(char c)
@@ -324,8 +323,7 @@ namespace Evneno.Email
             TlsBlob blobPad2 = new TlsBlob();
             blobPad2.Fill(0x36, 64);
 
-            TlsBlob digest = new TlsBlob();
-            digest = SHA((shortkey ^ blobPad1) + SHA((shortkey ^ blobPad2) + message));
+            TlsBlob digest = SHA((shortkey ^ blobPad1) + SHA((shortkey ^ blobPad2) + message));
 
             return digest;
         }
@@ -352,8 +350,7 @@ namespace Evneno.Email
             TlsBlob blobPad2 = new TlsBlob();
             blobPad2.Fill(0x36, 64);
 
-            TlsBlob digest = new TlsBlob();
-            digest = MD5((shortkey ^ blobPad1) + MD5((shortkey ^ blobPad2) + message));
+            TlsBlob digest = MD5((shortkey ^ blobPad1) + MD5((shortkey ^ blobPad2) + message));
 
             return digest;
         }
@@ -380,8 +377,7 @@ namespace Evneno.Email
             TlsBlob blobPad2 = new TlsBlob();
             blobPad2.Fill(0x36, 64);
 
-            TlsBlob digest = new TlsBlob();
-            digest = SHA256((shortkey ^ blobPad1) + SHA256((shortkey ^ blobPad2) + message));
+            TlsBlob digest = SHA256((shortkey ^ blobPad1) + SHA256((shortkey ^ blobPad2) + message));
 
             return digest;
         }
@@ -464,16 +460,15 @@ namespace Evneno.Email
         public static TlsBlob Random()
         {
             RandomNumberGenerator rng = RandomNumberGenerator.Create();
-            TlsBlob Random = new TlsBlob();
-            Random.Alloc(32);
-            rng.GetBytes(Random.m_pBuffer);
+            TlsBlob blob = new TlsBlob();
+            blob.Alloc(32);
+            rng.GetBytes(blob.m_pBuffer);
 
-            DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            TimeSpan span = DateTime.Now.ToUniversalTime() - dt;
+            TimeSpan span = DateTime.Now.ToUniversalTime() - DateTime.UnixEpoch;
             uint nCurrentTime = Convert.ToUInt32(Math.Abs(span.TotalSeconds));
-            Random.InsertNumber(nCurrentTime, 0, 4);
+            blob.InsertNumber(nCurrentTime, 0, 4);
 
-            return Random;
+            return blob;
         }
 
         public static TlsBlob Random12(int size)
@@ -594,7 +589,7 @@ namespace Evneno.Email
             {
                 if (szStr[i] != ' ')
                 {
-                    tmp.Append((uint)(szStr[i]), 1);
+                    tmp.Append(szStr[i], 1);
                 }
             }
             m_pBuffer = new byte[tmp.Length / 2];
@@ -629,7 +624,7 @@ namespace Evneno.Email
                     b2 -= (byte)'0';
                 }
 
-                m_pBuffer[(int)(i/2)] = (byte)(b1 * 16 + b2);
+                m_pBuffer[i / 2] = (byte)(b1 * 16 + b2);
             }
         }
 	}

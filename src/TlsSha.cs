@@ -70,10 +70,10 @@ namespace Evneno.Email
 
             for (int i = 0; i < 5; i++)
             {
-                byte[] rog = BitConverter.GetBytes(h[i]);
+                byte[] bytes = BitConverter.GetBytes(h[i]);
                 for (int j = 0; j < 4; j++)
                 {
-                    output[i * 4 + j] = rog[3 - j];
+                    output[i * 4 + j] = bytes[3 - j];
                 }
             }
 
@@ -147,7 +147,7 @@ namespace Evneno.Email
                 W[t] = ((uint)Message_Block[t * 4]) << 24;
                 W[t] |= ((uint)Message_Block[t * 4 + 1]) << 16;
                 W[t] |= ((uint)Message_Block[t * 4 + 2]) << 8;
-                W[t] |= (uint)(Message_Block[t * 4 + 3]);
+                W[t] |= Message_Block[t * 4 + 3];
             }
 
             for (t = 16; t < 80; t++)
@@ -186,7 +186,7 @@ namespace Evneno.Email
 
             for (t = 40; t < 60; t++)
             {
-                temp = (uint)(CircularShift(5, A) + ((B & C) | (B & D) | (C & D)) + E + W[t] + K[2]);
+                temp = CircularShift(5, A) + ((B & C) | (B & D) | (C & D)) + E + W[t] + K[2];
                 temp &= 0xFFFFFFFF;
                 E = D;
                 D = C;
@@ -198,7 +198,7 @@ namespace Evneno.Email
 
             for (t = 60; t < 80; t++)
             {
-                temp = (uint)(CircularShift(5, A) + (B ^ C ^ D) + E + W[t] + K[3]);
+                temp = CircularShift(5, A) + (B ^ C ^ D) + E + W[t] + K[3];
                 temp &= 0xFFFFFFFF;
                 E = D;
                 D = C;
