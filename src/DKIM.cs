@@ -57,13 +57,13 @@ namespace Evneno.Email
                 m_objPKCS1Formatter.SetHashAlgorithm("SHA256");
 
                 m_objHash = new SHA256Managed();
-                byte[] array = new byte[1];
+                byte[] testData = new byte[1];
 
                 m_bSha256 = true;
                 try
                 {
                     // Try SHA256 first (test throwing an exception)
-                    m_objPKCS1Formatter.CreateSignature(m_objHash.ComputeHash(array));
+                    m_objPKCS1Formatter.CreateSignature(m_objHash.ComputeHash(testData));
                 }
                 catch (Exception)
                 {
@@ -72,8 +72,7 @@ namespace Evneno.Email
 
                     m_objPKCS1Formatter.SetHashAlgorithm("SHA");
                     m_objHash = new SHA1Managed();
-                    m_objHash.ComputeHash(array);
-                    m_objPKCS1Formatter.CreateSignature(m_objHash.ComputeHash(array));
+                    m_objPKCS1Formatter.CreateSignature(m_objHash.ComputeHash(testData));
                 }
             }
             catch (Exception e)
@@ -220,11 +219,11 @@ namespace Evneno.Email
                     if (nSize >= 4 && szBuffer[nSize - 4] == (byte)'\r' && szBuffer[nSize - 3] == (byte)'\n' &&
                         szBuffer[nSize - 2] == (byte)'\r' && szBuffer[nSize - 1] == (byte)'\n')
                     {
-                        m_bstrBlockToSign += (string)szLine.Substring(0, szLine.Length - 2); // strip '\r', '\n'
+                        m_bstrBlockToSign += szLine.Substring(0, szLine.Length - 2); // strip '\r', '\n'
                     }
                     else
                     {
-                        m_bstrBlockToSign += (string)szLine;
+                        m_bstrBlockToSign += szLine;
                     }
                 }
             }
