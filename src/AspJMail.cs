@@ -128,20 +128,20 @@ public class LogEntry
     
         // Markers are tried in order; an empty end marker means the recipient runs to the end of
         // the line.
-        string[] t1 = new string[2] { "Original-Recipient=", "To:<" };
-        string[] t2 = new string[2] { "", ">" };
+        string[] arrBegin = new string[2] { "Original-Recipient=", "To:<" };
+        string[] arrEnd = new string[2] { "", ">" };
 
         for (int i = 0; i < 2; i++)
         {
-            int l = m_bstrText.IndexOf(t1[i]);
+            int l = m_bstrText.IndexOf(arrBegin[i]);
             
             if (l != -1)
             {
-                int e = (t2[i].Length > 0) ? m_bstrText.IndexOf(t2[i], l) : m_bstrText.Length;
+                int e = (arrEnd[i].Length > 0) ? m_bstrText.IndexOf(arrEnd[i], l) : m_bstrText.Length;
                 
                 if (e != -1)
                 {
-                    m_bstrRecipient = m_bstrText.Substring(l + t1[i].Length, e - l - t1[i].Length);
+                    m_bstrRecipient = m_bstrText.Substring(l + arrBegin[i].Length, e - l - arrBegin[i].Length);
                     
                     // The first marker that yields a recipient wins.
                     return;
@@ -162,7 +162,7 @@ public class LogRecords: IEnumerable
 
     public IEnumerator GetEnumerator()
     {
-        return (IEnumerator)m_LogEntries.GetEnumerator();
+        return m_LogEntries.GetEnumerator();
     }
 
     public LogEntry this[int index]
