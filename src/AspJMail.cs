@@ -172,7 +172,7 @@ public class LogRecords: IEnumerable
             // The indexer is 1-based: valid indexes are 1 to Count.
             if ((index < 1) || (index > m_LogEntries.Count))
             {
-                AuxException.Throw2("Index out of range.", LogErrors._ERROR_OUTOFRANGE, m_objLogger);
+                AuxException.Throw("Index out of range.", LogErrors._ERROR_OUTOFRANGE, m_objLogger);
             }
 
             return m_LogEntries[index - 1];
@@ -215,7 +215,7 @@ public class LogRecords: IEnumerable
         {
             // Any read failure is rethrown as an open-log error; entries read before the failure
             // stay in the list.
-            AuxException.Throw2(e.Message, LogErrors._ERROR_OPENLOG, m_objLogger);
+            AuxException.Throw(e.Message, LogErrors._ERROR_OPENLOG, m_objLogger);
         }
     }
 

@@ -20,7 +20,7 @@ namespace Evneno.Email
             throw new AuxException(Message, (int)Code);
         }
 
-        internal static void Throw2(string Message, LogErrors Code, MailLogger Logger)
+        internal static void Throw(string Message, LogErrors Code, MailLogger Logger)
         {
             throw new AuxException(Message, (int)Code);
         }
